@@ -230,7 +230,7 @@ namespace APEX.Motorsport.StartLight.SimHub.Plugin
         public void BeginTest(ApexDisplayState state) { _start.Cancel(false); EnterTestMode(); _testDisplayState = state; CurrentState = "TEST: " + state; _transport.BeginTestOutput(state); }
         public void StopTest() { ExitTestMode(true); }
         /// <summary>
-        /// Plays Start2..Start6 at the standard interval, then StartGo. EnterTestMode cancels any
+        /// Plays StartLight1..StartLight5 at the standard interval, then StartGo. EnterTestMode cancels any
         /// earlier manual run before this one registers its own source.
         /// </summary>
         public async Task PlayFullStartTestAsync(CancellationToken token)
@@ -246,7 +246,7 @@ namespace APEX.Motorsport.StartLight.SimHub.Plugin
             _transport.BeginTestOutput(ApexDisplayState.StartArmed);
             try
             {
-                for (var value = (int)ApexDisplayState.Start2; value <= (int)ApexDisplayState.Start6; value++)
+                for (var value = (int)ApexDisplayState.StartLight1; value <= (int)ApexDisplayState.StartLight5; value++)
                 {
                     sequence.Token.ThrowIfCancellationRequested();
                     var state = (ApexDisplayState)value;
