@@ -55,9 +55,10 @@ namespace APEX.Motorsport.StartLight.SimHub.Tests
             Plugin.DataUpdate(Manager, ref data);
         }
 
-        /// <summary>Calls DataUpdate about every 16 ms on its own thread, as SimHub does.</summary>
+        /// <summary>Calls DataUpdate once, then about every 16 ms on its own thread, as SimHub does.</summary>
         public void Pump()
         {
+            Frame();
             _pumping = true;
             _pump = new Thread(() => { while (_pumping) { Frame(); Thread.Sleep(16); } }) { IsBackground = true };
             _pump.Start();
