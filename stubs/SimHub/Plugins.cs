@@ -29,25 +29,23 @@ namespace SimHub.Plugins
         string LeftMenuTitle { get; }
     }
 
+    // The host reads these attributes when it lists plug-ins; nothing here does.
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class PluginDescriptionAttribute : Attribute
     {
-        public PluginDescriptionAttribute(string description) { Description = description; }
-        public string Description { get; }
+        public PluginDescriptionAttribute(string description) { }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class PluginAuthorAttribute : Attribute
     {
-        public PluginAuthorAttribute(string author) { Author = author; }
-        public string Author { get; }
+        public PluginAuthorAttribute(string author) { }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class PluginNameAttribute : Attribute
     {
-        public PluginNameAttribute(string name) { Name = name; }
-        public string Name { get; }
+        public PluginNameAttribute(string name) { }
     }
 
     public static class PluginExtensions
