@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Threading;
 using APEX.Motorsport.StartLight.SimHub.Settings;
 using Newtonsoft.Json;
@@ -45,6 +44,19 @@ namespace APEX.Motorsport.StartLight.SimHub.Tests
                 light.WaitFor("APEX:BRIGHTNESS:120");
                 Assert.Equal(path, host["APEX.DevicePort"]);
                 Assert.Empty(detectable.Lines);
+            }
+        }
+
+        [Fact]
+        public void AutoDetectTriesTheLastPortFirst()
+        {
+            using (var first = new Light())
+            using (var last = new Light("/dev/ttyACM1"))
+            using (var host = new Host(new PluginSettings { LastSuccessfulPort = "/dev/ttyACM1" }))
+            {
+                last.WaitFor("APEX:BRIGHTNESS:120");
+                Assert.Equal("/dev/ttyACM1", host["APEX.DevicePort"]);
+                Assert.Empty(first.Lines);
             }
         }
 
