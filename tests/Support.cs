@@ -85,11 +85,9 @@ namespace APEX.Motorsport.StartLight.SimHub.Tests
     {
         private readonly Process _process;
         private readonly List<KeyValuePair<DateTime, string>> _lines = new List<KeyValuePair<DateTime, string>>();
-        public readonly string Path;
 
         public Light(string path = "/dev/ttyACM0")
         {
-            Path = path;
             var start = new ProcessStartInfo("python3", "\"" + Repo.File("stubs/device/apex_light.py") + "\" \"" + path + "\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             _process = Process.Start(start);
             _process.OutputDataReceived += (sender, e) => { if (e.Data != null) lock (_lines) _lines.Add(new KeyValuePair<DateTime, string>(DateTime.UtcNow, e.Data)); };
@@ -141,7 +139,7 @@ namespace APEX.Motorsport.StartLight.SimHub.Tests
         {
             for (var folder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); folder != null; folder = folder.Parent)
             {
-                var candidate = System.IO.Path.Combine(folder.FullName, relative);
+                var candidate = Path.Combine(folder.FullName, relative);
                 if (System.IO.File.Exists(candidate)) return candidate;
             }
             throw new FileNotFoundException(relative);

@@ -23,12 +23,10 @@ namespace SimHub.Plugins
             return _values.TryGetValue(propertyName, out value) ? value : null;
         }
 
-        /// <summary>Sets a game property as the host's game reader does; null removes it.</summary>
+        /// <summary>Sets a game property as the host's game reader does.</summary>
         public void SetPropertyValue(string propertyName, object value)
         {
-            object removed;
-            if (value == null) _values.TryRemove(propertyName, out removed);
-            else _values[propertyName] = value;
+            _values[propertyName] = value;
         }
 
         internal void AttachDelegate(string propertyName, Func<object> value)
