@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
+using APEX.Motorsport.StartLight.SimHub.Serial;
 using APEX.Motorsport.StartLight.SimHub.Settings;
 using Newtonsoft.Json;
 using Xunit;
@@ -58,6 +60,33 @@ namespace APEX.Motorsport.StartLight.SimHub.Tests
                 Assert.Equal("/dev/ttyACM1", host["APEX.DevicePort"]);
                 Assert.Empty(first.Lines);
             }
+        }
+
+        [Fact]
+        public void AutoDetectMovesPastAPortWhoseWriteTimesOut()
+        {
+            using (var light = new Light())
+            using (var result = new ApexDeviceDiscovery(new StalledPortFactory()).FindAsync(null, true, StalledPortFactory.Name, CancellationToken.None).Result)
+            {
+                Assert.True(result.Success);
+                Assert.Equal("/dev/ttyACM0", result.PortName);
+            }
+        }
+
+        /// <summary>The machine's ports, and one more whose writes time out, as a device that stopped reading.</summary>
+        private sealed class StalledPortFactory : ISerialConnectionFactory, ISerialConnection
+        {
+            public const string Name = "/dev/ttyStalled";
+            private readonly SystemSerialConnectionFactory _ports = new SystemSerialConnectionFactory();
+            public string[] GetPortNames() { return _ports.GetPortNames().Concat(new[] { Name }).ToArray(); }
+            public ISerialConnection Create(string portName, int baudRate, int readTimeoutMs, int writeTimeoutMs) { return portName == Name ? this : _ports.Create(portName, baudRate, readTimeoutMs, writeTimeoutMs); }
+            public string PortName { get { return Name; } }
+            public bool IsOpen { get; private set; }
+            public void Open() { IsOpen = true; }
+            public void Close() { IsOpen = false; }
+            public void WriteLine(string line) { throw new TimeoutException("The write timed out."); }
+            public string ReadLine() { throw new TimeoutException(); }
+            public void Dispose() { Close(); }
         }
 
         [Fact]

@@ -116,10 +116,10 @@ namespace APEX.Motorsport.StartLight.SimHub.Games
 
             if (currentGlobalRed)
             {
-                _formationRedSeen = true;
                 // After a completed or aborted cycle, a red seen again is ignored until ResetCycle
                 // or RearmForRestart.
                 if (_completed) return ApexStartSignal.None;
+                _formationRedSeen = true;
                 if (!_armed && ShouldArmFromRemainingDistance(frame, properties, bindings))
                 {
                     _armed = true;

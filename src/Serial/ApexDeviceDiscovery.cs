@@ -109,6 +109,7 @@ namespace APEX.Motorsport.StartLight.SimHub.Serial
             catch (UnauthorizedAccessException ex) { return DiscoveryResult.InUse(portName, ex.Message); }
             catch (System.IO.IOException ex) { return DiscoveryResult.Failed(portName, ex.Message); }
             catch (InvalidOperationException ex) { return DiscoveryResult.Failed(portName, ex.Message); }
+            catch (TimeoutException ex) { return DiscoveryResult.Failed(portName, ex.Message); }
             catch (ArgumentException ex) { return DiscoveryResult.Failed(portName, ex.Message); }
             finally
             {

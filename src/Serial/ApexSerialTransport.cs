@@ -122,7 +122,7 @@ namespace APEX.Motorsport.StartLight.SimHub.Serial
             {
                 try { if (IsConnected) WriteWithoutReconnect("APEX:OFF"); }
                 catch (Exception ex) { _logger.Warning("Could not send OFF during disconnect: " + ex.Message); }
-                finally { _connectRequested = false; ClosePort("Disconnected by user."); }
+                finally { if (_userDisconnected) _connectRequested = false; ClosePort("Disconnected by user."); }
             });
         }
 
@@ -422,9 +422,13 @@ namespace APEX.Motorsport.StartLight.SimHub.Serial
             try
             {
                 await Task.Delay(FallbackRepeatDelayMs, _lifetime.Token).ConfigureAwait(false);
-                // Skipped when any newer output change arrived or the link is down.
-                if (revision != Interlocked.Read(ref _outputRevision) || !IsConnected) return;
-                _commands.EnqueueImmediate(command);
+                // Skipped when any newer output change arrived or the link is down. The check and
+                // the enqueue hold _portLock, so a newer frame cannot be queued between them.
+                lock (_portLock)
+                {
+                    if (revision != Interlocked.Read(ref _outputRevision) || !IsConnected) return;
+                    _commands.EnqueueImmediate(command);
+                }
                 _logger.Debug("Fallback repeat queued for " + command + ".");
             }
             catch (OperationCanceledException) { }
