@@ -121,17 +121,17 @@ namespace APEX.Motorsport.StartLight.SimHub.Core
         {
             if (snapshot == null) throw new ArgumentNullException("snapshot");
             DateTime now = snapshot.TimestampUtc;
-            // The variable means green is active now; the latch starts only on the rising edge, so
-            // a held green does not extend it.
-            bool greenBecameActive = snapshot.Has(ApexRaceSignal.Green);
-            if (greenBecameActive && !_greenWasActive)
+            // The latch starts only on the rising edge of green, so a held green does not extend
+            // it.
+            bool greenActive = snapshot.Has(ApexRaceSignal.Green);
+            if (greenActive && !_greenWasActive)
                 _greenUntilUtc = now + Clamp(greenDuration, TimeSpan.FromMilliseconds(500), TimeSpan.FromSeconds(5));
-            _greenWasActive = greenBecameActive;
+            _greenWasActive = greenActive;
 
             ApexDisplayState selected = Select(snapshot, now < _greenUntilUtc);
             // Safety states, start states and any move away from a safety state skip the debounce,
             // as does blanking once the game stops running.
-            bool immediate = IsImmediate(selected) || IsStart(selected) || IsImmediate(_current) && selected != _current || (!_current.Equals(ApexDisplayState.None) && selected == ApexDisplayState.None && !snapshot.GameRunning);
+            bool immediate = IsImmediate(selected) || IsStart(selected) || IsImmediate(_current) && selected != _current || (_current != ApexDisplayState.None && selected == ApexDisplayState.None && !snapshot.GameRunning);
             if (selected == _current)
             {
                 _candidate = selected;
