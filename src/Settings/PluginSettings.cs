@@ -40,7 +40,7 @@ namespace APEX.Motorsport.StartLight.SimHub.Settings
             // files receive every default added since.
             bool addDerivedDefaults = SchemaVersion < 3;
             bool addAutoDefaults = SchemaVersion < 4;
-            bool addAccTimingDefault = SchemaVersion < 6;
+            bool restoreAutoDefaults = SchemaVersion < 6;
             SchemaVersion = 6;
             ManualPort = ManualPort ?? string.Empty;
             LastSuccessfulPort = (LastSuccessfulPort ?? string.Empty).Trim();
@@ -48,7 +48,7 @@ namespace APEX.Motorsport.StartLight.SimHub.Settings
             if (addAutoDefaults) { AutoDetect = true; AutoReconnect = true; }
             // Restore deterministic interactive behaviour for installs that had
             // earlier normalization or binding defaults persisted as false.
-            if (addAccTimingDefault) { AutoDetect = true; AutoReconnect = true; }
+            if (restoreAutoDefaults) { AutoDetect = true; AutoReconnect = true; }
             // Reassigning through the setters clamps values loaded from disk, since
             // deserialization may bypass the property range checks.
             GlobalBrightness = GlobalBrightness; GreenDurationSeconds = GreenDurationSeconds; TestModeTimeoutSeconds = TestModeTimeoutSeconds;
