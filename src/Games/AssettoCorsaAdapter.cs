@@ -81,10 +81,8 @@ namespace APEX.Motorsport.StartLight.SimHub.Games
             {
                 AddAssettoCorsaPenaltySignals(frame, properties, settings, result);
             }
-            // `valid` holds the property's value and `required` says whether the read worked; they
-            // are passed to AddPit in that order.
-            bool valid; bool required = properties.TryGetBoolean(settings.ExtendedProperties.AcPitLimiterRequired, out valid);
-            AddPit(frame, settings, result, valid, required);
+            bool limiterRequired; bool limiterRequiredKnown = properties.TryGetBoolean(settings.ExtendedProperties.AcPitLimiterRequired, out limiterRequired);
+            AddPit(frame, settings, result, limiterRequiredKnown, limiterRequired);
             double rain;
             if (settings.Rain && properties.TryGetDouble(settings.ExtendedProperties.AcRain, out rain) && rain > 0.001) result.Signals |= ApexRaceSignal.Rain;
             if (settings.StartSync) result.StartSignal = _start.Update(frame, settings.DerivedStartAc);

@@ -73,12 +73,12 @@ namespace APEX.Motorsport.StartLight.SimHub.Games
         public override ApexRaceSnapshot Update(TelemetryFrame frame, IPropertyReader properties, PluginSettings settings)
         {
             var result = Create(frame);
-            var x = settings.ExtendedProperties;
+            var bindings = settings.ExtendedProperties;
             var blueSourceActive = false;
             long flagsRaw;
             // When the raw flags are missing, the adapter falls back to the normalized flags,
             // which carry no start signal and no post-start blue suppression.
-            if (properties.TryGetInt64(x.IRacingSessionFlags, out flagsRaw))
+            if (properties.TryGetInt64(bindings.IRacingSessionFlags, out flagsRaw))
             {
                 // The unchecked cast keeps the low 32 bits, so a value reported as negative still
                 // keeps StartGo in bit 31.
@@ -106,7 +106,7 @@ namespace APEX.Motorsport.StartLight.SimHub.Games
             ApplyBlueDebounce(frame.TimestampUtc, blueSourceActive, result);
             ApplyBlackDisplayWindow(frame.TimestampUtc, result);
             long spotterRaw;
-            if (settings.Spotter && properties.TryGetInt64(x.IRacingCarLeftRight, out spotterRaw))
+            if (settings.Spotter && properties.TryGetInt64(bindings.IRacingCarLeftRight, out spotterRaw))
             {
                 // Only the left/right codes 2 to 6 set a spotter signal; any other value adds
                 // none.
@@ -115,18 +115,18 @@ namespace APEX.Motorsport.StartLight.SimHub.Games
                 else if (spotterRaw == 4) result.Signals |= ApexRaceSignal.SpotterBoth;
             }
 
-            bool limiterAvailable;
-            bool valueRead = properties.TryGetBoolean(x.IRacingPitLimiterRequired, out limiterAvailable);
+            bool limiterRequired;
+            bool limiterRequiredKnown = properties.TryGetBoolean(bindings.IRacingPitLimiterRequired, out limiterRequired);
             bool onPitRoad;
             // On-pit-road can only set the pit-lane flag and never clears one already set on the
             // frame.
-            if (properties.TryGetBoolean(x.IRacingOnPitRoad, out onPitRoad) && onPitRoad) frame.IsInPitLane = true;
+            if (properties.TryGetBoolean(bindings.IRacingOnPitRoad, out onPitRoad) && onPitRoad) frame.IsInPitLane = true;
             bool limiterOn;
-            if (properties.TryGetBoolean(x.IRacingPitLimiter, out limiterOn)) frame.PitLimiterOn = limiterOn;
-            AddPit(frame, settings, result, valueRead, limiterAvailable);
+            if (properties.TryGetBoolean(bindings.IRacingPitLimiter, out limiterOn)) frame.PitLimiterOn = limiterOn;
+            AddPit(frame, settings, result, limiterRequiredKnown, limiterRequired);
             double precipitation;
             // The threshold treats tiny precipitation readings as dry.
-            if (settings.Rain && properties.TryGetDouble(x.IRacingPrecipitation, out precipitation) && precipitation > .001) result.Signals |= ApexRaceSignal.Rain;
+            if (settings.Rain && properties.TryGetDouble(bindings.IRacingPrecipitation, out precipitation) && precipitation > .001) result.Signals |= ApexRaceSignal.Rain;
             return result;
         }
 
