@@ -40,7 +40,7 @@ namespace APEX.Motorsport.StartLight.SimHub.Serial
         /// Last live frame requested. It is replayed after every successful connect unless a test
         /// override is active.
         /// </summary>
-        private string _desiredLiveCommand = "APEX:OFF";
+        private string _desiredLiveCommand = ApexProtocol.Off;
         /// <summary>
         /// Bumped by every output change. A pending fallback repeat compares against it and drops
         /// itself if anything newer arrived.
@@ -93,7 +93,7 @@ namespace APEX.Motorsport.StartLight.SimHub.Serial
                 Volatile.Write(ref _preferredPort, preferredPort.Trim());
             // The PING only wakes the queue. The worker drops PING entries instead of writing
             // them.
-            if (autoReconnect && !_userDisconnected) { _connectRequested = true; _commands.EnqueueImmediate("APEX:PING"); }
+            if (autoReconnect && !_userDisconnected) { _connectRequested = true; _commands.EnqueueImmediate(ApexProtocol.Ping); }
         }
 
         public void SetBrightness(int brightness)
@@ -104,7 +104,7 @@ namespace APEX.Motorsport.StartLight.SimHub.Serial
             // When disconnected, the stored value is sent on the next connect.
             if (IsConnected) _commands.EnqueueImmediate(ApexProtocol.ForBrightness(value));
         }
-        public void RequestConnect() { _userDisconnected = false; _connectRequested = true; _commands.EnqueueImmediate("APEX:PING"); }
+        public void RequestConnect() { _userDisconnected = false; _connectRequested = true; _commands.EnqueueImmediate(ApexProtocol.Ping); }
 
         public void Disconnect()
         {
@@ -120,7 +120,7 @@ namespace APEX.Motorsport.StartLight.SimHub.Serial
             // which a heartbeat read can hold for up to 850 ms.
             Task.Run(() =>
             {
-                try { if (IsConnected) WriteWithoutReconnect("APEX:OFF"); }
+                try { if (IsConnected) WriteWithoutReconnect(ApexProtocol.Off); }
                 catch (Exception ex) { _logger.Warning("Could not send OFF during disconnect: " + ex.Message); }
                 finally { if (_userDisconnected) _connectRequested = false; ClosePort("Disconnected by user."); }
             });
@@ -211,14 +211,14 @@ namespace APEX.Motorsport.StartLight.SimHub.Serial
                     if (_port == null || !_port.IsOpen) return false;
                     try
                     {
-                        _port.WriteLine("APEX:PING");
+                        _port.WriteLine(ApexProtocol.Ping);
                         DateTime deadline = DateTime.UtcNow.AddMilliseconds(1200);
                         while (DateTime.UtcNow < deadline)
                         {
                             token.ThrowIfCancellationRequested();
                             // Lines other than PONG, such as late replies, are skipped until the
                             // deadline.
-                            try { if ((_port.ReadLine() ?? string.Empty).Trim() == "APEX:PONG") return true; } catch (TimeoutException) { }
+                            try { if ((_port.ReadLine() ?? string.Empty).Trim() == ApexProtocol.Pong) return true; } catch (TimeoutException) { }
                         }
                     }
                     catch (Exception ex) when (IsSerialException(ex)) { HandleFailure(ex); }
@@ -286,7 +286,7 @@ namespace APEX.Motorsport.StartLight.SimHub.Serial
                     QueuedCommand command = await _commands.DequeueAsync(QueuePollInterval, token).ConfigureAwait(false);
                     // A null result is a 100 ms timeout, which loops back to recheck the
                     // heartbeat.
-                    if (command == null || command.Command == "APEX:PING") continue;
+                    if (command == null || command.Command == ApexProtocol.Ping) continue;
                     WriteQueued(command);
                 }
                 catch (OperationCanceledException) when (token.IsCancellationRequested) { break; }
@@ -441,7 +441,7 @@ namespace APEX.Motorsport.StartLight.SimHub.Serial
             lock (_portLock)
             {
                 if (_port == null || !_port.IsOpen) return false;
-                _port.WriteLine("APEX:PING");
+                _port.WriteLine(ApexProtocol.Ping);
                 DateTime deadline = DateTime.UtcNow.AddMilliseconds(HeartbeatResponseTimeoutMs);
                 while (DateTime.UtcNow < deadline)
                 {
@@ -449,7 +449,7 @@ namespace APEX.Motorsport.StartLight.SimHub.Serial
                     try
                     {
                         string response = (_port.ReadLine() ?? string.Empty).Trim();
-                        if (string.Equals(response, "APEX:PONG", StringComparison.Ordinal))
+                        if (string.Equals(response, ApexProtocol.Pong, StringComparison.Ordinal))
                         {
                             // Only a PONG updates the heartbeat time and clears the shown error.
                             Interlocked.Exchange(ref _lastHeartbeatUtcTicks, DateTime.UtcNow.Ticks);
@@ -496,7 +496,7 @@ namespace APEX.Motorsport.StartLight.SimHub.Serial
             // Only the first call proceeds. Later calls return at once.
             if (Interlocked.Exchange(ref _disposed, 1) != 0) return;
             // OFF is sent before cancelling so the light does not stay lit after shutdown.
-            try { if (IsConnected) Write("APEX:OFF"); }
+            try { if (IsConnected) Write(ApexProtocol.Off); }
             catch (Exception ex) { _logger.Warning("Could not send OFF during shutdown: " + ex.Message); }
             _lifetime.Cancel();
             // The worker gets up to 2 s to see cancellation. An in-flight probe can hold the port
