@@ -513,8 +513,8 @@ namespace APEX.Motorsport.StartLight.SimHub.Plugin
             }
             else if (_activeAdapter is AccAdapter)
             {
-                var bindings = Settings.ExtendedProperties; bool unused;
-                result.SectorYellow = _properties.TryGetBoolean(bindings.AccSectorYellow1, out unused) || _properties.TryGetBoolean(bindings.AccSectorYellow2, out unused) || _properties.TryGetBoolean(bindings.AccSectorYellow3, out unused);
+                var bindings = Settings.ExtendedProperties;
+                result.SectorYellow = _properties.TryGetBoolean(bindings.AccSectorYellow1, out _) || _properties.TryGetBoolean(bindings.AccSectorYellow2, out _) || _properties.TryGetBoolean(bindings.AccSectorYellow3, out _);
                 result.Rain = _properties.TryGetDouble(bindings.AccRain, out _);
             }
             else if (_activeAdapter is AssettoCorsaAdapter)

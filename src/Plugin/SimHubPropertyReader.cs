@@ -6,7 +6,7 @@ namespace APEX.Motorsport.StartLight.SimHub.Plugin
 {
 	internal sealed class SimHubPropertyReader : IPropertyReader
 	{
-		private const string GameData = "DataCorePlugin.GameData.";
+		private const string GameDataPrefix = "DataCorePlugin.GameData.";
 
 		private global::SimHub.Plugins.PluginManager _manager;
 
@@ -20,7 +20,7 @@ namespace APEX.Motorsport.StartLight.SimHub.Plugin
 			bool pitLimiterOn;
 			// Availability is kept apart from the value, so "limiter off" and "limiter not
 			// reported" stay distinguishable downstream.
-			bool pitLimiterAvailable = TryGetBoolean(GameData + "PitLimiterOn", out pitLimiterOn);
+			bool pitLimiterAvailable = TryGetBoolean(GameDataPrefix + "PitLimiterOn", out pitLimiterOn);
 			return new TelemetryFrame
 			{
 				TimestampUtc = DateTime.UtcNow,
@@ -170,7 +170,7 @@ namespace APEX.Motorsport.StartLight.SimHub.Plugin
 		private string String(string name)
 		{
 			object raw;
-			if (!TryGet(GameData + name, out raw))
+			if (!TryGet(GameDataPrefix + name, out raw))
 				return string.Empty;
 			return Convert.ToString(raw, CultureInfo.InvariantCulture) ?? string.Empty;
 		}
@@ -178,13 +178,13 @@ namespace APEX.Motorsport.StartLight.SimHub.Plugin
 		private bool Boolean(string name)
 		{
 			bool value;
-			return TryGetBoolean(GameData + name, out value) && value;
+			return TryGetBoolean(GameDataPrefix + name, out value) && value;
 		}
 
 		private double Double(string name)
 		{
 			double value;
-			if (!TryGetDouble(GameData + name, out value))
+			if (!TryGetDouble(GameDataPrefix + name, out value))
 				return 0d;
 			return value;
 		}
@@ -194,7 +194,7 @@ namespace APEX.Motorsport.StartLight.SimHub.Plugin
 			long value;
 			// Out-of-range values fall back instead of wrapping; 3000000000, for example, would
 			// otherwise wrap to a negative int.
-			if (!TryGetInt64(GameData + name, out value) || value > int.MaxValue || value < int.MinValue)
+			if (!TryGetInt64(GameDataPrefix + name, out value) || value > int.MaxValue || value < int.MinValue)
 				return fallback;
 			return (int)value;
 		}
