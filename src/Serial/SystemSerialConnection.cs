@@ -28,7 +28,7 @@ namespace APEX.Motorsport.StartLight.SimHub.Serial
             });
         }
     }
-    internal sealed class SystemSerialConnection : ISerialConnection, System.IDisposable, ICdcSessionRecovery
+    internal sealed class SystemSerialConnection : ISerialConnection, ICdcSessionRecovery
     {
         [DllImport("kernel32.dll", SetLastError = true)]
         private static extern bool CancelIoEx(SafeFileHandle handle, IntPtr overlapped);
